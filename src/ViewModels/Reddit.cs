@@ -1,0 +1,7 @@
+namespace WPReddit.ViewModels
+{
+    public class Reddit
+    {
+        public string Name { get; set; }
+    }
+}
