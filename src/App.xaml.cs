@@ -4,9 +4,26 @@ using System.ComponentModel.Composition.Primitives;
 using System.Windows;
 using Microsoft.WebAnalytics;
 using Google.WebAnalytics;
+using Microsoft.Phone.Controls;
 
 namespace WPReddit
 {
+    public partial class App : Application
+    {
+        /// <summary>
+        /// The frame that holds the app's pages.
+        /// </summary>
+        public PhoneApplicationFrame RootFrame { get; private set; }
+
+        public App()
+        {
+            InitializeComponent();
+
+            RootFrame = new PhoneApplicationFrame();
+            RootVisual = RootFrame;
+        }
+    }
+
     /// <summary>
     /// Registered as an application service so MEF composition is set up before any AnalyticsHelper
     /// satisfies its imports.

@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.Phone.Tasks;
@@ -457,7 +456,7 @@ namespace WPReddit.ViewModels
                 string pass = RedditsViewModel.GetIPPassword();
 
                 // The URL is encoded here, before being handed to the request.
-                var reqIP = new RedditPostWebRequest<object>(new Dictionary<string, string>() { { "username" , user}, { "password", pass }, { "url" , HttpUtility.UrlEncode(StoryListing.Data.Url)} });
+                var reqIP = new RedditPostWebRequest<object>(new Dictionary<string, string>() { { "username" , user}, { "password", pass }, { "url" , System.Net.HttpUtility.UrlEncode(StoryListing.Data.Url)} });
                 reqIP.RequestUri = new Uri("https://www.instapaper.com/api/add");
                 reqIP.Execute();
             }
