@@ -274,6 +274,8 @@ namespace WPReddit
                         var ch = l.ListingData.Children;
                         Deployment.Current.Dispatcher.BeginInvoke(() =>
                         {
+                            // Replaces the list, so logging in again does not list the subreddits twice.
+                            ClearUserItems();
                             foreach (var t in ch.OfType<Child>())
                             {
                                 if (t.Data != null && !string.IsNullOrEmpty(t.Data.DisplayName))

@@ -115,17 +115,18 @@ namespace WPReddit.Tests
             LoginStateViewModel.LoggingInChanged += loggingIn;
             try
             {
-                LogIn("alice", "wrong");
-                Assert.Equal("login failed", Reddits.LoginModel.LoginStatusString);
-                Assert.Equal("not logged in", Reddits.LoginModel.LoggedInString);
-                Assert.Empty(Reddits.LoginModel.UserItems);
-
+                LogIn("alice", "wonderland");
                 LogIn("alice", "wonderland");
                 Assert.Contains(Visibility.Visible, shown);
                 Assert.Equal(Visibility.Collapsed, panel.Visibility);
                 Assert.Equal("logged in", Reddits.LoginModel.LoggedInString);
                 Assert.Equal(new[] { "pics", "programming", "aww" }, Reddits.LoginModel.UserItems.Select(r => r.Name));
-                Assert.Contains("navigated: /Views/RedditView.xaml?reddit=aww", Run("pivot mine", "tap aww"));
+                Assert.Contains("navigated: /Views/RedditView.xaml?reddit=aww", Run("pivot mine", "tap aww", "back"));
+
+                LogIn("alice", "wrong");
+                Assert.Equal("login failed", Reddits.LoginModel.LoginStatusString);
+                Assert.Equal("not logged in", Reddits.LoginModel.LoggedInString);
+                Assert.Empty(Reddits.LoginModel.UserItems);
             }
             finally
             {
