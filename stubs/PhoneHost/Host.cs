@@ -309,8 +309,13 @@ namespace PhoneHost
             Print(Page, "  ", null);
             if (Page.ApplicationBar != null)
             {
-                output.WriteLine("  app bar: " + string.Join(" | ", AppBar(b => b.Buttons).Select(Describe)));
-                output.WriteLine("  app menu: " + string.Join(" | ", AppBar(b => b.MenuItems).Select(Describe)));
+                foreach (var bar in new[] { "app bar: " + string.Join(" | ", AppBar(b => b.Buttons).Select(Describe)), "app menu: " + string.Join(" | ", AppBar(b => b.MenuItems).Select(Describe)) })
+                {
+                    if (!bar.EndsWith(": "))
+                    {
+                        output.WriteLine("  " + bar);
+                    }
+                }
             }
         }
 
