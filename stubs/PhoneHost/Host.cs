@@ -222,9 +222,14 @@ namespace PhoneHost
             {
                 return Enumerable.Empty<FrameworkElement>();
             }
+            return new[] { e }.Concat(Shown(e).SelectMany(Visible));
+        }
+
+        // A pivot shows only its selected item; a context menu is not shown until it is opened.
+        static IEnumerable<FrameworkElement> Shown(FrameworkElement e)
+        {
             var pivot = e as Pivot;
-            var children = pivot != null ? new[] { pivot.SelectedItem }.OfType<FrameworkElement>() : e.LogicalChildren.Where(c => !(c is ContextMenu));
-            return new[] { e }.Concat(children.SelectMany(Visible));
+            return pivot != null ? new[] { pivot.SelectedItem }.OfType<FrameworkElement>() : e.LogicalChildren.Where(c => !(c is ContextMenu));
         }
 
         class Tappable
@@ -359,7 +364,7 @@ namespace PhoneHost
             }
             var items = e as ItemsControl;
             int n = 0;
-            foreach (var child in e is Pivot ? new[] { ((Pivot)e).SelectedItem as FrameworkElement } : e.LogicalChildren.Where(c => !(c is ContextMenu)).ToArray())
+            foreach (var child in Shown(e).ToArray())
             {
                 Print(child, indent, items != null && items.ItemsSource != null ? ++n + ". " : null);
             }

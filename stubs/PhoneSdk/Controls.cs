@@ -257,8 +257,8 @@ namespace System.Windows.Controls
         FrameworkElement Container(object item)
         {
             var element = itemTemplate != null ? (FrameworkElement)itemTemplate.LoadContent() : new ContentControl { Content = Convert.ToString(item) };
+            element.parent = this;
             element.DataContext = item;
-            element.SetParent(this);
             return element;
         }
     }

@@ -113,7 +113,7 @@ namespace Microsoft.Phone.Controls
             int q = s.IndexOf('?');
             var assembly = Application.Current.GetType().Assembly;
             var root = XamlLoader.Read(assembly, (q < 0 ? s : s.Substring(0, q)).TrimStart('/'));
-            var page = (PhoneApplicationPage)Activator.CreateInstance(assembly.GetType((string)root.Attribute(XName("Class")), true));
+            var page = (PhoneApplicationPage)Activator.CreateInstance(assembly.GetType((string)root.Attribute(System.Xml.Linq.XName.Get("Class", XamlLoader.Xaml)), true));
             var query = q < 0 ? new string[0] : s.Substring(q + 1).Split('&');
             page.NavigationContext = new NavigationContext(query.Select(p => p.Split(new[] { '=' }, 2))
                 .ToDictionary(p => p[0], p => p.Length > 1 ? WebUtility.UrlDecode(p[1]) : string.Empty));
@@ -146,11 +146,6 @@ namespace Microsoft.Phone.Controls
                 GoBack();
             }
             return true;
-        }
-
-        static System.Xml.Linq.XName XName(string name)
-        {
-            return System.Xml.Linq.XName.Get(name, "http://schemas.microsoft.com/winfx/2006/xaml");
         }
 
         void Show(Uri source, PhoneApplicationPage page)
@@ -334,69 +329,45 @@ namespace Microsoft.Phone.Tasks
 {
     // The host's side of the launchers: Show() hands the task to it, where the phone would open
     // another app.
-    public static class TaskHost
+    public abstract class TaskHost
     {
         public static event Action<object> Launched;
 
-        internal static void Launch(object task)
+        public void Show()
         {
             if (Launched != null)
             {
-                Launched(task);
+                Launched(this);
             }
         }
     }
 
-    public class WebBrowserTask
+    public class WebBrowserTask : TaskHost
     {
         public string URL { get; set; }
-
-        public void Show()
-        {
-            TaskHost.Launch(this);
-        }
     }
 
-    public class EmailComposeTask
+    public class EmailComposeTask : TaskHost
     {
         public string To { get; set; }
 
         public string Subject { get; set; }
 
         public string Body { get; set; }
-
-        public void Show()
-        {
-            TaskHost.Launch(this);
-        }
     }
 
-    public class SmsComposeTask
+    public class SmsComposeTask : TaskHost
     {
         public string Body { get; set; }
-
-        public void Show()
-        {
-            TaskHost.Launch(this);
-        }
     }
 
-    public class MarketplaceDetailTask
+    public class MarketplaceDetailTask : TaskHost
     {
         public string ContentIdentifier { get; set; }
-
-        public void Show()
-        {
-            TaskHost.Launch(this);
-        }
     }
 
-    public class MarketplaceReviewTask
+    public class MarketplaceReviewTask : TaskHost
     {
-        public void Show()
-        {
-            TaskHost.Launch(this);
-        }
     }
 }
 
