@@ -131,7 +131,8 @@ namespace PhoneHost
             return open;
         }
 
-        // Waits until nothing is queued or running on the UI thread and no timer is pending.
+        // Waits until nothing is queued or running on the UI thread, no timer is pending and no
+        // background callback (a web request's, say) waits for a thread.
         public void Settle()
         {
             var quiet = Stopwatch.StartNew();
@@ -139,7 +140,7 @@ namespace PhoneHost
             while (all.Elapsed < TimeSpan.FromSeconds(40) && quiet.ElapsedMilliseconds < 200)
             {
                 Thread.Sleep(20);
-                if (!dispatcher.IsIdle)
+                if (!dispatcher.IsIdle || ThreadPool.PendingWorkItemCount > 0)
                 {
                     quiet.Restart();
                 }
