@@ -2,8 +2,9 @@
 // instapaper.com URLs at the stand-in server that REDDIT_SERVER names, creates App, starts its
 // lifetime objects, opens the manifest's start page on the UI thread, and reads typed commands, one
 // a line: show, tap TEXT-OR-NAME [N], type NAME TEXT, check NAME, pick NAME ITEM, pivot HEADER,
-// back, quit. After each it waits until the dispatcher has stayed idle for a moment. Navigations,
-// launched tasks and analytics events are printed as they happen; settings are saved on close.
+// back, quit. After each it waits until the dispatcher and the thread pool have stayed idle for a
+// moment. Navigations, launched tasks and analytics events are printed as they happen; settings are
+// saved on close.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
