@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
@@ -24,7 +25,23 @@ namespace WPReddit
 				Grid.SetRow(ad, 1);
 				LayoutRoot.Children.Add(ad);
 			}
+
+			var vm = LayoutRoot.DataContext as RedditViewModel;
+			if (vm != null)
+			{
+				vm.PropertyChanged += new PropertyChangedEventHandler(vm_PropertyChanged);
+			}
         }
+
+		// The error panel shows after a section fails to load and is collapsed when a load starts.
+		void vm_PropertyChanged(object sender, PropertyChangedEventArgs e)
+		{
+			var vm = sender as RedditViewModel;
+			if (e.PropertyName == "Error" && vm != null)
+			{
+				ErrorUI.Visibility = vm.Error ? Visibility.Visible : Visibility.Collapsed;
+			}
+		}
 
 		protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
 		{

@@ -110,23 +110,26 @@ namespace WPReddit.Tests
         }
 
         [Fact]
-        public void FailedLoadSetsErrorAndStopsMore()
+        public void FailedLoadShowsTheErrorPanelAndStopsMore()
         {
             Run("tap pics");
             PhoneHost.Host.MapServer(ServerFixture.FreeAddress());
-            Run("tap reload");
+            Assert.DoesNotContain("ErrorUI", Run("show"));
+            var failed = Run("tap reload", "show");
             Assert.True(Reddit.Error);
             Assert.False(Reddit.Loading);
             Assert.Empty(Reddit.Items);
+            Assert.Contains("StackPanel ErrorUI\n      TextBlock: error loading pics\n      Button ReloadButton: reload", failed.Replace("\r", ""));
 
             PhoneHost.Host.MapServer(ServerAddress);
             ServerLog();
             Run("tap more");
             Assert.Equal(string.Empty, ServerLog());
 
-            Run("tap reload");
+            var reloaded = Run("tap ReloadButton", "show");
             Assert.False(Reddit.Error);
             Assert.Equal(5, Reddit.Items.Count);
+            Assert.DoesNotContain("ErrorUI", reloaded);
         }
     }
 }
