@@ -46,8 +46,8 @@ namespace WPReddit
                 return;
             }
 
-            // The uri is put into the query string as it is, without encoding.
-            navService.Navigate(new Uri("/Views/WebPageView.xaml?loadpage=" + uri, UriKind.Relative));
+            // The uri is encoded, so its own query string and fragment reach the page view whole.
+            navService.Navigate(new Uri("/Views/WebPageView.xaml?loadpage=" + Uri.EscapeDataString(uri), UriKind.Relative));
         }
     }
 }

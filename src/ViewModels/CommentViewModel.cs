@@ -257,6 +257,7 @@ namespace WPReddit.ViewModels
                                 }
                             }
 
+                            this.Error = false;
                             this.Loading = false;
                             
                         }));
@@ -266,7 +267,7 @@ namespace WPReddit.ViewModels
                 {
                     Deployment.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        // Error starts out true and nothing here ever sets it back to false.
+                        // Error starts out true; a successful load sets it back to false.
                         this.Error = true;
                         this.Loading = false;
                     }));

@@ -226,8 +226,9 @@ namespace WPReddit.ViewModels
 
 		internal void More(string which)
 		{
-			// Paging is skipped after a failed load until LoadData resets Error.
-			if (!Error)
+			// Paging is skipped after a failed load until LoadData resets Error, and once the
+			// section has no next-page token: its last page is loaded, or it was never loaded.
+			if (!Error && !string.IsNullOrEmpty(GetAfterString(which)))
 			{
 				SetLoading(which);
 				string afterString = GetAfterString(which);
@@ -372,6 +373,11 @@ namespace WPReddit.ViewModels
 							}
 
 						});
+					}
+					else
+					{
+						// A reply without a listing, such as an error object, fails the load.
+						System.Windows.Deployment.Current.Dispatcher.BeginInvoke(() => { Error = true; if (complete != null) complete(string.Empty); });
 					}
 				},
 				ErrorAction = (e) =>

@@ -58,7 +58,7 @@ namespace WPReddit.ViewModels
 
         public string StoryUri
         {
-            get { return Child.Data.IsSelf ? "this.Ch" : Child.Data.Url; }
+            get { return Child.Data.IsSelf ? CommentsUri : Child.Data.Url; }
         }
 
         public bool ShowUpVote

@@ -38,10 +38,11 @@ namespace WPReddit.Tests
             var expected = new[] { "carol 0  23 points", "dave 1  8 points", "bob 2  6 points", "carol 3  3 points", "dave 4  2 points", "erin 1  3 points", "frank 0  -3 points" };
             Func<string[]> comments = () => Story.Comments.Select(c => c.Child.Data.Author + " " + c.Indentation + " " + c.CommentSummary.Split('p')[0] + "points").ToArray();
             Assert.Equal(expected, comments());
+            Assert.False(Story.Error);
 
             Run("tap reload");
             Assert.Equal(expected, comments());
-            Assert.Contains("navigated: /Views/WebPageView.xaml?loadpage=http://i.example.com/sunset.jpg", Run("tap TitleButton"));
+            Assert.Contains("navigated: /Views/WebPageView.xaml?loadpage=" + Uri.EscapeDataString("http://i.example.com/sunset.jpg?w=800&h=600"), Run("tap TitleButton"));
         }
 
         [Fact]
@@ -51,7 +52,7 @@ namespace WPReddit.Tests
             Assert.Contains("LinkLabel SelfTextLinks: Looking for advice. My notes so far: http://photo.example.com/guide", Run("show"));
 
             Assert.DoesNotContain("navigated", Run("tap TitleButton"));
-            Assert.Contains("navigated: /Views/WebPageView.xaml?loadpage=http://photo.example.com/guide", Run("tap http://photo.example.com/guide"));
+            Assert.Contains("navigated: /Views/WebPageView.xaml?loadpage=" + Uri.EscapeDataString("http://photo.example.com/guide"), Run("tap http://photo.example.com/guide"));
         }
 
         [Fact]

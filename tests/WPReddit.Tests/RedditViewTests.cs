@@ -66,6 +66,10 @@ namespace WPReddit.Tests
             Assert.Contains("GET /r/programming/hot/.json?count=25&after=" + last, ServerLog());
             Assert.Equal(27, Reddit.Items.Count);
             Assert.Equal(27, Titles(Reddit.Items).Distinct().Count());
+
+            // The last page has no next-page token, so there is nothing more to ask for.
+            Run("tap more");
+            Assert.Equal(27, Reddit.Items.Count);
         }
 
         [Fact]
@@ -103,7 +107,7 @@ namespace WPReddit.Tests
         {
             Run("tap pics");
 
-            Assert.Contains("WebBrowser Browser: http://i.example.com/sunset.jpg", Run("tap Sunset over the bay", "show"));
+            Assert.Contains("WebBrowser Browser: http://i.example.com/sunset.jpg?w=800&h=600\n", Run("tap Sunset over the bay", "show").Replace("\r", ""));
             Assert.Contains("task: WebBrowserTask URL=http://www.youtube.com/watch?v=harbour1", Run("back", "tap Time-lapse of the harbour"));
             Assert.Contains("navigated: /Views/CommentView.xaml?page=/r/pics/comments/p4/what_camera_do_you_use/", Run("tap What camera do you use?"));
             Assert.Contains("navigated: /Views/CommentView.xaml?page=/r/pics/comments/p1/sunset_over_the_bay/", Run("back", "tap comments 1"));
