@@ -76,9 +76,9 @@ namespace WPReddit.Models
                     request.Method = "POST";
                     request.ContentType = "application/x-www-form-urlencoded";
 
-                    IAsyncResult result = request.BeginGetRequestStream (GetRequestStreamCallback, null);
-                    // When the begin call completed synchronously, the callback is invoked here as
-                    // well.
+                    IAsyncResult result = request.BeginGetRequestStream (r => { if (!r.CompletedSynchronously) GetRequestStreamCallback (r); }, null);
+                    // When the begin call completed synchronously, the callback is invoked here
+                    // instead, so it runs once.
                     if (result.CompletedSynchronously) {
                         GetRequestStreamCallback (result);
                     }
@@ -94,7 +94,7 @@ namespace WPReddit.Models
 
         private void MakeRequest ()
         {
-            var result = request.BeginGetResponse (CompletedCallback, null);
+            var result = request.BeginGetResponse (r => { if (!r.CompletedSynchronously) CompletedCallback (r); }, null);
             if (result.CompletedSynchronously) {
                 CompletedCallback (result);
                 return;

@@ -16,13 +16,14 @@ namespace WPReddit
     public partial class CommentView : PhoneApplicationPage
     {
         bool loaded = false;
+        EventHandler onchange;
 
         public CommentView()
         {
             this.InitializeComponent();
             this.Loaded += CommentView_Loaded;
-            EventHandler onchange = (s, e) => { SetButtonState(); };
-            LoginStateViewModel.LoggedInChanged += onchange;
+            this.Unloaded += CommentView_Unloaded;
+            onchange = (s, e) => { SetButtonState(); };
 
             if (AdFactory.ShowAds)
             {
@@ -35,9 +36,13 @@ namespace WPReddit
         void CommentView_Loaded(object sender, RoutedEventArgs e)
         {
             var vm = this.ViewModel;
+            LoginStateViewModel.LoggedInChanged += onchange;
 
             if (vm != null)
+            {
+                vm.PropertyChanged -= new PropertyChangedEventHandler(vm_PropertyChanged);
                 vm.PropertyChanged += new PropertyChangedEventHandler(vm_PropertyChanged);
+            }
 
             if (!string.IsNullOrEmpty(RedditsViewModel.GetIPUsername()))
             {
@@ -47,6 +52,13 @@ namespace WPReddit
                     item.IsEnabled = true;
                 }
             }
+        }
+
+        // The static event would keep a page that has been left alive, so the page follows it
+        // only while it is shown.
+        void CommentView_Unloaded(object sender, RoutedEventArgs e)
+        {
+            LoginStateViewModel.LoggedInChanged -= onchange;
         }
 
         internal void vm_PropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -92,8 +92,8 @@ namespace Microsoft.Phone.Controls
     }
 
     // Finds the page's XAML at the path, creates its x:Class, hands it its query string (decoded)
-    // and navigation service, calls OnNavigatedTo and raises Loaded. Going back returns to the same
-    // page instance.
+    // and navigation service, calls OnNavigatedTo and raises Loaded, and Unloaded on the page it
+    // leaves. Going back returns to the same page instance.
     public class PhoneApplicationFrame : ContentControl
     {
         readonly Stack<KeyValuePair<Uri, PhoneApplicationPage>> backStack = new Stack<KeyValuePair<Uri, PhoneApplicationPage>>();
@@ -150,7 +150,12 @@ namespace Microsoft.Phone.Controls
 
         void Show(Uri source, PhoneApplicationPage page)
         {
+            var left = Content as PhoneApplicationPage;
             Content = page;
+            if (left != null)
+            {
+                left.RaiseUnloaded();
+            }
             CurrentSource = source;
             var e = new NavigationEventArgs(source);
             page.NavigatedTo(e);

@@ -104,6 +104,8 @@ namespace System.Windows
 
         public event RoutedEventHandler Loaded;
 
+        public event RoutedEventHandler Unloaded;
+
         public object FindName(string name)
         {
             for (var e = this; e != null; e = e.parent)
@@ -158,6 +160,15 @@ namespace System.Windows
 
         internal virtual void OnLoaded()
         {
+        }
+
+        // Raised only for the page that leaves the frame.
+        internal void RaiseUnloaded()
+        {
+            if (Unloaded != null)
+            {
+                Unloaded(this, new RoutedEventArgs());
+            }
         }
 
         internal void RaiseLoaded()
