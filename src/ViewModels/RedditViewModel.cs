@@ -226,12 +226,12 @@ namespace WPReddit.ViewModels
 
 		internal void More(string which)
 		{
+			string afterString = GetAfterString(which);
 			// Paging is skipped after a failed load until LoadData resets Error, and once the
 			// section has no next-page token: its last page is loaded, or it was never loaded.
-			if (!Error && !string.IsNullOrEmpty(GetAfterString(which)))
+			if (!Error && !string.IsNullOrEmpty(afterString))
 			{
 				SetLoading(which);
-				string afterString = GetAfterString(which);
 
 				// The after token is the one saved by the previous completion for this section. It
 				// is empty after a failed load.
