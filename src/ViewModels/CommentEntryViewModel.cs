@@ -247,19 +247,19 @@ namespace WPReddit.ViewModels
 
         internal void PostReply(Action remove)
         {
-            string only = Reply;
+            string text = Reply;
             // Needs both text and a modhash; without them, nothing is sent and no feedback is
             // given.
-            if (!string.IsNullOrEmpty(only) &&
+            if (!string.IsNullOrEmpty(text) &&
                 !string.IsNullOrEmpty(ModHash))
             {
                 //  Clean up line endings
-                only = only.Replace("\r", "\r\n");
+                text = text.Replace("\r", "\r\n");
 
                 //  Encode
-                only = System.Net.HttpUtility.UrlEncode(only);
+                text = System.Net.HttpUtility.UrlEncode(text);
 
-                var req = new RedditPostWebRequest<object>(new Dictionary<string, string>() { { "api_type", "json" }, { "text", only }, { "thing_id", GetThingId() }, { "uh", ModHash} });
+                var req = new RedditPostWebRequest<object>(new Dictionary<string, string>() { { "api_type", "json" }, { "text", text }, { "thing_id", GetThingId() }, { "uh", ModHash} });
                 req.RequestUri = new Uri("https://www.reddit.com/api/comment");
                 ControlsEnabled = false;
                 Busy = true;
@@ -355,11 +355,9 @@ namespace WPReddit.ViewModels
             get
             {
                 //  Convert current UTC to Reddit UTC
-                long secondsBetweenEpochs = 621355968000000000L;
-                long oneSecond = 10000000L;
                 // Integer division drops the fraction of a second.
-                var ticks = (DateTime.UtcNow.Ticks - secondsBetweenEpochs) / oneSecond;
-                return ticks.ToString();
+                var seconds = (DateTime.UtcNow.Ticks - DateTime.UnixEpoch.Ticks) / TimeSpan.TicksPerSecond;
+                return seconds.ToString();
             }
         }
     }

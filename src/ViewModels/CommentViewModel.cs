@@ -19,7 +19,7 @@ namespace WPReddit.ViewModels
     /// </summary>
     public class CommentViewModel : INotifyPropertyChanged
     {
-        private Child listing;
+        private Child storyListing;
         private bool loading = true;
         private bool error = true;
         private StoryEntryCommentViewModel storyEntryCommentViewModel;
@@ -60,12 +60,12 @@ namespace WPReddit.ViewModels
 
         public Child StoryListing
         {
-            get { return listing; }
+            get { return storyListing; }
             set
             {
-                if (value != listing)
+                if (value != storyListing)
                 {
-                    listing = value;
+                    storyListing = value;
                     OnPropertyChanged("StoryListing");
                     OnPropertyChanged("TitleUri");
                     OnPropertyChanged("ByLine");
@@ -125,19 +125,15 @@ namespace WPReddit.ViewModels
         /// </summary>
         public static string TimeAgo(string utcString)
         {
-            long val;
+            long seconds;
             string result = "";
-            // This is the tick count of 1970-01-01 in .NET ticks (100 ns each), despite the name.
-            // For example, 1000000000 seconds becomes 1000000000 * 10000000 + 621355968000000000
-            // ticks.
-            long secondsBetweenEpochs = 621355968000000000L;
-            long oneSecond = 10000000L;
-            if (long.TryParse(utcString, out val))
+            // Unix seconds become .NET ticks (100 ns each) counted from 1970-01-01.
+            if (long.TryParse(utcString, out seconds))
             {
-                long correctedDateTime = val * oneSecond + secondsBetweenEpochs;
-                DateTime createdTicks = new DateTime(correctedDateTime, DateTimeKind.Utc);
+                long createdTicks = seconds * TimeSpan.TicksPerSecond + DateTime.UnixEpoch.Ticks;
+                DateTime created = new DateTime(createdTicks, DateTimeKind.Utc);
 
-                TimeSpan delta = DateTime.Now - createdTicks.ToLocalTime();
+                TimeSpan delta = DateTime.Now - created.ToLocalTime();
                 // A creation time in the future, from clock skew, is shown as 0 minutes instead of
                 // a negative number.
                 if (delta.TotalSeconds <= 0)
@@ -388,13 +384,13 @@ namespace WPReddit.ViewModels
                 try
                 {
                     EmailComposeTask ect = new EmailComposeTask();
-                    var IsLoggedIn = LoginStateViewModel.Instance.LoggedIn;
+                    var isLoggedIn = LoginStateViewModel.Instance.LoggedIn;
                     var userName = RedditsViewModel.GetUsername();
 
-                    ect.Subject = "A link from Reddit" + (IsLoggedIn ? " user " + userName : string.Empty);
+                    ect.Subject = "A link from Reddit" + (isLoggedIn ? " user " + userName : string.Empty);
                     // Without a login the sender is left anonymous in both the subject and the
                     // body.
-                    ect.Body = (IsLoggedIn ? "Reddit user " + userName : "A Reddit user") + " shared this link with you:" + System.Environment.NewLine;
+                    ect.Body = (isLoggedIn ? "Reddit user " + userName : "A Reddit user") + " shared this link with you:" + System.Environment.NewLine;
 
                     ect.Body += StoryListing.Data.Title + System.Environment.NewLine;
 
