@@ -184,9 +184,9 @@ namespace WPReddit
         {
             try
             {
-                Microsoft.Phone.Tasks.MarketplaceReviewTask mktdet = new
+                Microsoft.Phone.Tasks.MarketplaceReviewTask task = new
                 Microsoft.Phone.Tasks.MarketplaceReviewTask();
-                mktdet.Show ();
+                task.Show ();
             }
             catch { }
         }

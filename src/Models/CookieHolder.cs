@@ -131,11 +131,11 @@ namespace WPReddit.Models
                     {
                        // Pairs are joined as key=value with '&'; for example {a:1,b:2} gives
                        // "a=1&b=2". Keys and values are written exactly as given.
-                       var data2 = data.Select (pair => pair.Key + "=" + pair.Value);
+                       var pairs = data.Select (pair => pair.Key + "=" + pair.Value);
 
-                        string s = string.Join ("&", data2.ToArray ());
+                        string body = string.Join ("&", pairs.ToArray ());
 
-                        writer.Write (s);
+                        writer.Write (body);
                     }
                 }
                 // The response is requested only after the writer is disposed, which closes the

@@ -350,7 +350,7 @@ namespace WPReddit.ViewModels
 
 		private void LoadStoriesByUri(string uri, ObservableCollection<StoryViewModel> items, Action<string> complete)
 		{
-			var stuff = new Models.RedditGetWebRequest<Models.Data.Listing>()
+			var request = new Models.RedditGetWebRequest<Models.Data.Listing>()
 			{
 				RequestUri = new Uri(uri),
 				CompletedAction = (l) =>
@@ -362,9 +362,9 @@ namespace WPReddit.ViewModels
 						// thread through the dispatcher.
 						System.Windows.Deployment.Current.Dispatcher.BeginInvoke(() =>
 						{
-							foreach (var cc in children.OfType<Models.Data.Child>())
+							foreach (var child in children.OfType<Models.Data.Child>())
 							{
-								items.Add(new StoryViewModel(cc));
+								items.Add(new StoryViewModel(child));
 							}
 
 							if (complete != null)
@@ -396,7 +396,7 @@ namespace WPReddit.ViewModels
 				}
 			};
 
-			stuff.Execute();
+			request.Execute();
 
 			
 		}

@@ -225,9 +225,9 @@ namespace WPReddit.ViewModels
             return GetSettingOrDefault("ippassword", string.Empty);
         }
 
-        void SaveSetting(string settingName, object v)
+        void SaveSetting(string settingName, object value)
         {
-            IsolatedStorageSettings.ApplicationSettings[settingName] = v;
+            IsolatedStorageSettings.ApplicationSettings[settingName] = value;
         }
 
         public void Save(bool savePassword, bool saveIPPassword = false)
@@ -270,12 +270,12 @@ namespace WPReddit.ViewModels
             }
         }
 
-        internal void AddReddit(string p)
+        internal void AddReddit(string name)
         {
-            if (!string.IsNullOrEmpty(p))
-                if (!Items.Any(r => p == r.Name))
+            if (!string.IsNullOrEmpty(name))
+                if (!Items.Any(r => name == r.Name))
                 {
-                    Items.Add(new Reddit { Name = p });
+                    Items.Add(new Reddit { Name = name });
                     this.Save(false, false);
                 }
         }

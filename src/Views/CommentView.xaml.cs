@@ -84,11 +84,11 @@ namespace WPReddit
                 this.loaded = true;
                 base.OnNavigatedTo(e);
 
-                var stories = this.MainListBox.DataContext as CommentViewModel;
+                var vm = this.MainListBox.DataContext as CommentViewModel;
                 if (this.NavigationContext.QueryString.ContainsKey("page"))
                 {
                     var page = this.NavigationContext.QueryString["page"];
-                    stories.Load(page);
+                    vm.Load(page);
                 }
             }
         }
@@ -176,10 +176,10 @@ namespace WPReddit
 
         CommentEntryViewModel GetVm(object sender)
         {
-            var lvmi = sender as FrameworkElement;
-            if (lvmi != null)
+            var fe = sender as FrameworkElement;
+            if (fe != null)
             {
-                return lvmi.DataContext as CommentEntryViewModel;
+                return fe.DataContext as CommentEntryViewModel;
             }
             return null;
         }

@@ -52,10 +52,10 @@ namespace WPReddit
 			// Only the section name is set here. Stories are fetched when a pivot item loads.
 			if (NavigationContext.QueryString.ContainsKey("reddit"))
 			{
-				string uri = NavigationContext.QueryString["reddit"];
+				string name = NavigationContext.QueryString["reddit"];
 				if (vm != null)
 				{
-					vm.Name = uri;
+					vm.Name = name;
 				}
 			}
 			else
