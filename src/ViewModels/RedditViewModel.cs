@@ -233,8 +233,7 @@ namespace WPReddit.ViewModels
 			{
 				SetLoading(which);
 
-				// The after token is the one saved by the previous completion for this section. It
-				// is empty after a failed load.
+				// The after token is the one saved by the previous completion for this section.
 				string uri = "http://www.reddit.com/" + ((Name == "front page") ? string.Empty : "r/" + Name + "/") + which + "/.json?count=25&after=" + afterString;
 				if (which == "search")
 				{
@@ -350,6 +349,16 @@ namespace WPReddit.ViewModels
 
 		private void LoadStoriesByUri(string uri, ObservableCollection<StoryViewModel> items, Action<string> complete)
 		{
+			Action fail = () =>
+			{
+				Error = true;
+				if (complete != null)
+				{
+					// Failure passes an empty token, which resets paging for the section
+					// and clears its loading flag.
+					complete(string.Empty);
+				}
+			};
 			var request = new Models.RedditGetWebRequest<Models.Data.Listing>()
 			{
 				RequestUri = new Uri(uri),
@@ -377,21 +386,12 @@ namespace WPReddit.ViewModels
 					else
 					{
 						// A reply without a listing, such as an error object, fails the load.
-						System.Windows.Deployment.Current.Dispatcher.BeginInvoke(() => { Error = true; if (complete != null) complete(string.Empty); });
+						System.Windows.Deployment.Current.Dispatcher.BeginInvoke(fail);
 					}
 				},
 				ErrorAction = (e) =>
 				{
-					System.Windows.Deployment.Current.Dispatcher.BeginInvoke(() =>
-					{
-						Error = true;
-						if (complete != null)
-						{
-							// Failure passes an empty token, which resets paging for the section
-							// and clears its loading flag.
-							complete(string.Empty);
-						}
-					});
+					System.Windows.Deployment.Current.Dispatcher.BeginInvoke(fail);
 					return false;
 				}
 			};
